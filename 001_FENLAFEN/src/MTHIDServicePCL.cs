@@ -74,6 +74,7 @@ namespace FENLAFEN
                             // Address is set to the interface Id, because startConnection and the
                             // watcher compare against this Id.
                             mtDeviceInfo.Address = deviceInfo.Id;
+                            mtDeviceInfo.ProductId = GetDevicePID(deviceInfo.Id);
 
                             deviceList.Add(mtDeviceInfo);
                             deviceCount++;
@@ -253,6 +254,17 @@ namespace FENLAFEN
             {
                 setState(MTServiceState.Disconnected);
             }
+        }
+
+        public override void disconnect()
+        {
+            if (m_hidDevice != null)
+            {
+                m_hidDevice.InputReportReceived -= OnInputReportReceived;
+                m_hidDevice.Dispose();
+                m_hidDevice = null;
+            }
+            base.disconnect();
         }
 
         public override async void sendData(byte[] data)

@@ -1079,26 +1079,38 @@ namespace FENLAFEN.Audio
 
         private void startIntraPacketTimeout()
         {
+            intraPacketTimeoutStarted = true;
+            m_intraPacketTimer?.Start();
         }
 
         private void startInterPacketTimeout()
         {
+            interPacketTimeoutStarted = true;
+            m_interPacketTimer?.Start();
         }
 
         private void startTransactionTimeout()
         {
+            interTransactionTimeoutStarted = true;
+            m_interTransactionTimer?.Start();
         }
 
         private void cancelIntraPacketTimeout()
         {
+            intraPacketTimeoutStarted = false;
+            m_intraPacketTimer?.Stop();
         }
 
         private void cancelInterPacketTimeout()
         {
+            interPacketTimeoutStarted = false;
+            m_interPacketTimer?.Stop();
         }
 
         private void cancelTransactionTimeout()
         {
+            interTransactionTimeoutStarted = false;
+            m_interTransactionTimer?.Stop();
         }
 
         /// <summary>

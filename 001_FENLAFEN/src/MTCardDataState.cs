@@ -1,0 +1,7 @@
+namespace FENLAFEN
+{
+    public enum MTCardDataState
+    {
+        None, Ready, Error
+    }
+}

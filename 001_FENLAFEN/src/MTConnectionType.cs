@@ -1,0 +1,7 @@
+namespace FENLAFEN
+{
+    public enum MTConnectionType
+    {
+        Unknown, USB, UART, TCP, HID, Network, Bluetooth, BluetoothLE
+    }
+}

@@ -1,0 +1,7 @@
+namespace FENLAFEN
+{
+    public enum MTServiceState
+    {
+        Disconnected, Connecting, Connected
+    }
+}
