@@ -111,6 +111,16 @@ namespace Windows.Devices.HumanInterfaceDevice
             }
         }
 
+        // Open handles with an input report listener: the host attaches it a moment after it
+        // opens the device, and input reports sent before that reach nobody.
+        public int getListeningHandleCount()
+        {
+            lock (m_handles)
+            {
+                return m_handles.FindAll(handle => handle.isListening()).Count;
+            }
+        }
+
         private static List<HidReader> getPlugged()
         {
             lock (s_plugged)
@@ -243,6 +253,11 @@ namespace Windows.Devices.HumanInterfaceDevice
             {
                 throw new ObjectDisposedException("HidDevice");
             }
+        }
+
+        internal bool isListening()
+        {
+            return InputReportReceived != null;
         }
 
         internal void raiseInputReport(byte[] report)

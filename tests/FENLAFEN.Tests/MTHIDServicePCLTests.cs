@@ -48,7 +48,7 @@ namespace FENLAFEN.Tests
             service.m_cardDataHandler = data => m_cardData.Enqueue(data);
             service.m_deviceDataHandler = data => m_deviceData.Enqueue(data);
             service.connect();
-            StandIns.waitUntil(() => m_states.Contains(MTServiceState.Connected));
+            StandIns.waitUntil(() => reader.getListeningHandleCount() == 1);
             return service;
         }
 

@@ -1,0 +1,7 @@
+namespace FENLAFEN
+{
+    public enum MTConnectionState
+    {
+        Disconnected, Connecting, Connected, Available, UpdatingFirmware
+    }
+}
