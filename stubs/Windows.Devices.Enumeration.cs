@@ -1,6 +1,6 @@
 // Stand-in for the Windows Runtime's Windows.Devices.Enumeration members that the library calls:
 // finding the plugged readers that match a selector, and a watcher that is told when a plugged
-// reader is added, removed or updated (see HidReader).
+// reader is removed or updated (see HidReader).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -99,14 +99,6 @@ namespace Windows.Devices.Enumeration
             lock (s_started)
             {
                 return new List<DeviceWatcher>(s_started);
-            }
-        }
-
-        internal static void notifyAdded(DeviceInformation device)
-        {
-            foreach (DeviceWatcher watcher in getStarted())
-            {
-                watcher.Added?.Invoke(watcher, device);
             }
         }
 

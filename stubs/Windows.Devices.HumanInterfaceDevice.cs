@@ -46,7 +46,6 @@ namespace Windows.Devices.HumanInterfaceDevice
             {
                 s_plugged.Add(reader);
             }
-            DeviceWatcher.notifyAdded(new DeviceInformation(id, name));
             return reader;
         }
 

@@ -200,11 +200,7 @@ namespace MTSCRAWindowsStoreApp
         /// </summary>
         public int setAcquirerResponse(byte[] response)
         {
-            byte[] command = new byte[2 + response.Length];
-            command[0] = (byte)(MTEMVDeviceConstants.COMMAND_SET_ACQUIRER_RESPONSE >> 8);
-            command[1] = (byte)(MTEMVDeviceConstants.COMMAND_SET_ACQUIRER_RESPONSE & 0xFF);
-            Array.Copy(response, 0, command, 2, response.Length);
-            return sendExtendedData(command);
+            return sendEMVMessage(MTEMVDeviceConstants.COMMAND_SET_ACQUIRER_RESPONSE, response);
         }
 
         /// <summary>
@@ -292,12 +288,20 @@ namespace MTSCRAWindowsStoreApp
 
         private int sendEMVCommand(UInt16 code, byte[] data)
         {
-            byte[] command = new byte[4 + data.Length];
+            byte[] message = new byte[2 + data.Length];
+            message[0] = (byte)(data.Length >> 8);
+            message[1] = (byte)data.Length;
+            Array.Copy(data, 0, message, 2, data.Length);
+            return sendEMVMessage(code, message);
+        }
+
+        // The extended command [code 2] + the message, which begins with its own 2-byte length.
+        private int sendEMVMessage(UInt16 code, byte[] message)
+        {
+            byte[] command = new byte[2 + message.Length];
             command[0] = (byte)(code >> 8);
             command[1] = (byte)code;
-            command[2] = (byte)(data.Length >> 8);
-            command[3] = (byte)data.Length;
-            Array.Copy(data, 0, command, 4, data.Length);
+            Array.Copy(message, 0, command, 2, message.Length);
             return sendExtendedData(command);
         }
 
