@@ -74,7 +74,13 @@ namespace Windows.Devices.Enumeration
     {
         private static List<DeviceWatcher> s_started = new List<DeviceWatcher>();
 
-        public event TypedEventHandler<DeviceWatcher, DeviceInformation> Added;
+        // Plugging a reader in tells nobody: the library subscribes but does nothing on it.
+        public event TypedEventHandler<DeviceWatcher, DeviceInformation> Added
+        {
+            add { }
+            remove { }
+        }
+
         public event TypedEventHandler<DeviceWatcher, DeviceInformationUpdate> Removed;
         public event TypedEventHandler<DeviceWatcher, DeviceInformationUpdate> Updated;
 
