@@ -19,7 +19,6 @@ namespace FENLAFEN
 
         public MTHIDServicePCL()
         {
-            startWatcher();
         }
 
         ~MTHIDServicePCL()
@@ -129,6 +128,7 @@ namespace FENLAFEN
             if (m_watcher != null)
             {
                 m_watcher.Stop();
+                m_watcher = null;
             }
         }
 
@@ -186,7 +186,8 @@ namespace FENLAFEN
         public override void connect()
         {
             // With no stored address, the first reader found across all listed PIDs is used, in
-            // PID_SCRA order. If none is found, the state is set to Disconnected.
+            // PID_SCRA order, and its address is kept. If none is found, the state is set to
+            // Disconnected.
             if (string.IsNullOrEmpty(m_address))
             {
                 Task.Factory.StartNew(async () =>
@@ -201,6 +202,7 @@ namespace FENLAFEN
 
                     if (deviceList.Count > 0)
                     {
+                        m_address = deviceList[0].Address;
                         startConnection(deviceList[0].Address);
                     }
                     else
@@ -235,6 +237,9 @@ namespace FENLAFEN
                     }
                     else
                     {
+                        // The watcher runs only while a reader is connected, so that a service
+                        // that is let go is not kept alive by its handlers.
+                        startWatcher();
                         setState(MTServiceState.Connected);
                         // The input handler is attached only after the state is set to Connected.
                         // Reports that arrive before that are not delivered.
@@ -264,6 +269,7 @@ namespace FENLAFEN
                 m_hidDevice.Dispose();
                 m_hidDevice = null;
             }
+            stopWatcher();
             base.disconnect();
         }
 
@@ -305,7 +311,7 @@ namespace FENLAFEN
             // This dereferences m_hidDevice without a null check, so it must be called only while
             // a device is open.
             UInt16 pid = m_hidDevice.ProductId;
-            if (pid == MTDeviceConstants.PID_EMV_SWIPE || pid == MTDeviceConstants.PID_EMV || pid == MTDeviceConstants.PID_TDYNAMO || pid == MTDeviceConstants.PID_DYNAWAVE || pid == MTDeviceConstants.PID_IDYNAMO6)
+            if (pid == MTDeviceConstants.PID_EMV_SWIPE || pid == MTDeviceConstants.PID_EMV || pid == MTDeviceConstants.PID_TDYNAMO || pid == MTDeviceConstants.PID_KDYNAMO || pid == MTDeviceConstants.PID_DYNAWAVE || pid == MTDeviceConstants.PID_IDYNAMO6)
             {
                 isSupport = true;
             }

@@ -72,6 +72,7 @@ namespace FENLAFEN.Tests
             Assert.Equal(new byte[] { 0x55, 0x55, 0x55, 0x55, 0xF0, 0xF0, 0x99 }, frames.Take(7).ToArray());
             byte[] expectedData = new byte[] { 0x04, 0x58, 0x01, 0x01 }.SelectMany(ReaderTransmission.manchester).ToArray();
             Assert.Equal(expectedData, frames.Skip(8).Take(8).ToArray());
+            Assert.Equal(ReaderTransmission.packet(ReaderTransmission.PACKET_ID_LAST, 0, new byte[] { 0x58, 0x01, 0x01 }), frames.Skip(6).Take(12).ToArray());
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using FENLAFEN;
 using Windows.Devices.HumanInterfaceDevice;
 using Xunit;
@@ -39,10 +40,10 @@ namespace FENLAFEN.Tests
             HidReader.unplugAll();
         }
 
-        private TestableHIDService connect(HidReader reader)
+        private TestableHIDService connect(HidReader reader, bool withAddress = true)
         {
             TestableHIDService service = new TestableHIDService();
-            service.m_address = reader.Id;
+            service.m_address = withAddress ? reader.Id : null;
             service.m_stateHandler = state => m_states.Enqueue(state);
             service.m_commandDataHandler = data => m_commandData.Enqueue(data);
             service.m_cardDataHandler = data => m_cardData.Enqueue(data);
@@ -106,14 +107,24 @@ namespace FENLAFEN.Tests
         public void disconnectClosesTheDevice()
         {
             HidReader reader = StandIns.plugReader(MTDeviceConstants.PID_SWIPE);
-            TestableHIDService service = connect(reader);
 
-            service.disconnect();
+            WeakReference service = connectAndDisconnect(reader);
             reader.sendInputReport(StandIns.bytes("00252541"));
 
             Assert.Equal(MTServiceState.Disconnected, m_states.Last());
             Assert.Empty(m_cardData);
             Assert.Equal(0, reader.getOpenHandleCount());
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            Assert.False(service.IsAlive);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private WeakReference connectAndDisconnect(HidReader reader)
+        {
+            TestableHIDService service = connect(reader);
+            service.disconnect();
+            return new WeakReference(service);
         }
 
         [Fact]
@@ -129,6 +140,12 @@ namespace FENLAFEN.Tests
             other.disable();
             Assert.Equal(MTServiceState.Disconnected, m_states.Last());
             Assert.Equal(0, other.getOpenHandleCount());
+            other.unplug();
+
+            HidReader found = StandIns.plugReader(MTDeviceConstants.PID_SWIPE);
+            connect(found, false);
+            found.unplug();
+            Assert.Equal(MTServiceState.Disconnected, m_states.Last());
         }
 
         [Fact]
@@ -160,7 +177,7 @@ namespace FENLAFEN.Tests
         [InlineData(MTDeviceConstants.PID_AUDIO, "MSR", false, "PM4", 0)]
         [InlineData(MTDeviceConstants.PID_EMV, "MSR Contact Contactless", true, "", 1)]
         [InlineData(MTDeviceConstants.PID_TDYNAMO, "MSR Contact Contactless PowerSaver", true, "PM5", 1)]
-        [InlineData(MTDeviceConstants.PID_KDYNAMO, "MSR Contact Contactless PowerSaver", false, "PM5", 1)]
+        [InlineData(MTDeviceConstants.PID_KDYNAMO, "MSR Contact Contactless PowerSaver", true, "PM5", 1)]
         [InlineData(MTDeviceConstants.PID_DYNAWAVE, "Contactless", true, "", 1)]
         [InlineData(MTDeviceConstants.PID_IDYNAMO6, "MSR Contact Contactless PowerSaver", true, "PM5", 1)]
         public void reportsEachModelsFeatures(UInt16 pid, string features, bool emv, string pmValue, byte reportId)

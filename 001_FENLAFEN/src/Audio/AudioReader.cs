@@ -220,7 +220,7 @@ namespace FENLAFEN.Audio
 
                 if (pcmData != null && pcmData.Length >= pcm_count)
                 {
-                    Buffer.BlockCopy(dataBuffer, 0, pcmData, 0, bufferSize);
+                    Buffer.BlockCopy(dataBuffer, 0, pcmData, 0, pcm_count * 2);
 
                     // With 2 channels this visits indices 0, 2, 4 and so on, which are the
                     // first-channel samples.
@@ -1014,7 +1014,7 @@ namespace FENLAFEN.Audio
 
             calcResponseChksum(message,
                 endSymbolStart + pidCharLength + numCharLength + dataLengthCharLength + (dataLength * 2),
-                (byte)pNum, 0x69,
+                (byte)pNum, message[6],
                 (byte)(dataLength + 1),
                 data, dataLength);
 
