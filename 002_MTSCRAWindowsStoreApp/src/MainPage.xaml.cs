@@ -496,51 +496,30 @@ namespace MTSCRAWindowsStoreApp
         {
             await Dispatcher.RunAsync(CoreDispatcherPriority.Normal, async delegate ()
             {
-                MessageDialog dialog = new MessageDialog(title);
-
-                // The selection id is the zero-based position in the list after the title was
-                // removed. It is returned as a byte, so at most 256 choices can be told apart.
-                byte index = 0;
-                try
-                {
-                    foreach (String selection in selectionList)
-                    {
-                        dialog.Commands.Add(
-                            new UICommand(selection,
-                                new UICommandInvokedHandler(this.selectionCommandInvokedHandler), index++)
-                            );
-                    }
-                    // Cancel is added last, and its id is ignored because the cancel handler
-                    // always reports selection 0.
-                    dialog.Commands.Add(
-                        new UICommand("Cancel",
-                        new UICommandInvokedHandler(this.cancelCommandInvokedHandler), 0));
-                }
-                catch (Exception ex)
-                {
-
-                }
-                dialog.DefaultCommandIndex = 0;
-                // After the loop, index equals the number of choices, which is the position of the
-                // Cancel command. Escape therefore maps to Cancel.
-                dialog.CancelCommandIndex = index;
+                // A message dialog holds only three commands, so the choices are listed in a
+                // content dialog instead. Picking one closes it.
+                ContentDialog dialog = new ContentDialog();
+                dialog.Title = title;
+                ListView selectionListView = new ListView();
+                selectionListView.ItemsSource = selectionList;
+                selectionListView.SelectionChanged += (sender, e) => dialog.Hide();
+                dialog.Content = selectionListView;
+                dialog.SecondaryButtonText = "Cancel";
 
                 await dialog.ShowAsync();
 
+                // The selection id is the zero-based position in the list after the title was
+                // removed. It is returned as a byte, so at most 256 choices can be told apart.
+                // Cancel and Escape leave nothing selected and report selection 0.
+                if (selectionListView.SelectedIndex >= 0)
+                {
+                    setUserSelectionResult(MTEMVDeviceConstants.SELECTION_STATUS_COMPLETED, (byte)selectionListView.SelectedIndex);
+                }
+                else
+                {
+                    setUserSelectionResult(MTEMVDeviceConstants.SELECTION_STATUS_CANCELLED, 0);
+                }
             });
-        }
-
-        private void selectionCommandInvokedHandler(IUICommand command)
-        {
-            // The id was boxed as a byte when the command was created, so this unboxing cast must
-            // stay byte.
-            byte selection = (byte)command.Id;
-            setUserSelectionResult( MTEMVDeviceConstants.SELECTION_STATUS_COMPLETED, selection );
-        }
-
-        private void cancelCommandInvokedHandler(IUICommand command)
-        {
-            setUserSelectionResult(MTEMVDeviceConstants.SELECTION_STATUS_CANCELLED, 0);
         }
 
         protected void ARQCReceived(object sender, byte[] data)
