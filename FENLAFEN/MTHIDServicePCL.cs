@@ -476,7 +476,7 @@ namespace FENLAFEN
             {
                 try
                 {
-                    HidFeatureReport featureReport = BuildFeatureReporData(reportId, data);
+                    HidFeatureReport featureReport = BuildFeatureReportData(reportId, data);
                     // The send and the read-back run on a separate task that is not awaited, so
                     // this method returns before the reply arrives. Errors from that task never
                     // reach the catch below. The reply is read back with the same report ID that
@@ -555,7 +555,7 @@ namespace FENLAFEN
             return reportData;
         }
 
-        protected HidFeatureReport BuildFeatureReporData(byte reportId, byte[] data)
+        protected HidFeatureReport BuildFeatureReportData(byte reportId, byte[] data)
         {
             // The report is created for this ID, but its data is then replaced with the full
             // padded buffer built here, including the ID byte.
