@@ -72,16 +72,16 @@ namespace FENLAFEN.Audio
         private byte rcvdChecksum;
 
         private static byte[] MANCHESTER_BYTE = new byte[] {
-               0x55,(byte)0x56,(byte)0x59,(byte)0x5A,
-               0x65,(byte)0x66,(byte)0x69,(byte)0x6A,
-               (byte)0x95,(byte)0x96,(byte)0x99,(byte)0x9A,
-               (byte)0xA5,(byte)0xA6,(byte)0xA9,(byte)0xAA
+               0x55,0x56,0x59,0x5A,
+               0x65,0x66,0x69,0x6A,
+               0x95,0x96,0x99,0x9A,
+               0xA5,0xA6,0xA9,0xAA
         };
 
         private const string hexDigits = "0123456789ABCDEF";
         private const byte PACKET_ID_STANDARD = 0x69;
         private const byte PACKET_ID_LAST = 0x99;
-        private const byte PACKET_ID_ACK_NACK = (byte)0xA9;
+        private const byte PACKET_ID_ACK_NACK = 0xA9;
         private const int MAX_TK1_LENGTH = 77;
         private const int MAX_TK2_LENGTH = 38;
 
@@ -111,7 +111,6 @@ namespace FENLAFEN.Audio
             short signalLow = 32767;
             short sample = signalHigh;
             bool hilo = true;
-            int waveLength = 0;
             m_totalTime = 0;
 
             // The formula is samples per wave * 2 channels * 2 bytes * (carrierFrequency / 10)
@@ -123,7 +122,7 @@ namespace FENLAFEN.Audio
             {
                 if (waveType == AudioReaderConfiguration.WAVE_FORM_SIGNAL_TYPE.SINE)
                 {
-                    double timeInSeconds = (double)m_totalTime / (double)playbackSampleRate;
+                    double timeInSeconds = (double)m_totalTime / playbackSampleRate;
                     sample = (short)(System.Math.Sin(2 * System.Math.PI * carrierFrequency * timeInSeconds) * signalLow);
                 }
                 else
@@ -132,7 +131,6 @@ namespace FENLAFEN.Audio
                     // must not be 0, so the carrier must be at most a quarter of the sample rate.
                     if (m_totalTime % halfwavelengthInSamples == 0)
                     {
-                        waveLength = 0;
                         hilo = !hilo;
                         sample = hilo == true ? signalHigh : signalLow;
                     }
@@ -169,7 +167,6 @@ namespace FENLAFEN.Audio
                     }
                 }
                 m_totalTime++;
-                waveLength++;
             }
         }
 
@@ -209,7 +206,7 @@ namespace FENLAFEN.Audio
             }
 
             // Convert the captured byte values into int16 values, which is the format we need for our audio sample processing.
-            // As long as the AudioCaptureProcessor is constructed properly, the data will be 16bps, therefore all we're doing
+            // As long as the AudioDevice is constructed properly, the data will be 16bps, therefore all we're doing
             // is translating the bytes to int16s, bit by bit.
 
             int pcm_count = bufferSize / 2;
@@ -715,10 +712,6 @@ namespace FENLAFEN.Audio
 
             if (lastPacketReceived)
             {
-                string msg = "";
-                for (int i = 0; i < rxDataIndex; i++)
-                    msg += $"{rxData[i]:X2}";
-
                 // Convert from an array with an extra (maximum length) capacity, to an array with an exact length of bytes received.
                 byte[] bytes = new byte[rxDataIndex];
                 Array.Copy(rxData, bytes, rxDataIndex);
@@ -754,7 +747,7 @@ namespace FENLAFEN.Audio
 
                 if (d1 == -1 || d2 == -1)
                 {
-                    throw new ArgumentException("The string contains an invalid digit.", "s");
+                    throw new ArgumentException("The string contains an invalid digit.", "str");
                 }
                 bytes[i >> 1] = (byte)((d1 << 4) | d2);
             }
@@ -874,7 +867,6 @@ namespace FENLAFEN.Audio
                     buildMessage(msg, 0, commandBytes, commandBytes.Length);
 
                     short value = 0;
-                    short prevValue = 0;
                     int index = 0;
 
                     short logicLevel1;
@@ -897,7 +889,7 @@ namespace FENLAFEN.Audio
                         byteValue <<= 1;
                         byteValue |= 0x200;
                         int bit = 0x0001;
-                        float sampleTime = (float)i * bitLength * samplesPerBit;
+                        float sampleTime = i * bitLength * samplesPerBit;
 
                         // j runs 0 to 10, one step past the 10 frame bits. The extra step's writes
                         // are kept inside the buffer by the index checks.
@@ -921,7 +913,6 @@ namespace FENLAFEN.Audio
                             if (index < m_commandBufferSize)
                                 m_commandBuffer[index] = value;
 
-                            prevValue = value;
                             bit <<= 1;
                         }
                     }
@@ -935,7 +926,7 @@ namespace FENLAFEN.Audio
                         byteValue <<= 1;
                         byteValue |= 0x200;
                         int bit = 0x0001;
-                        float sampleTime = (float)i * bitLength * samplesPerBit;
+                        float sampleTime = i * bitLength * samplesPerBit;
 
                         for (float j = 0.0f; j < bitLength + 0.5f; j++)
                         {
@@ -998,9 +989,9 @@ namespace FENLAFEN.Audio
                 message[i] = 0x55;
 
             for (int i = syncSymbols; i < endSymbolStart; ++i)
-                message[i] = (byte)0xF0;
+                message[i] = 0xF0;
 
-            message[6] = 0x99;
+            message[6] = PACKET_ID_LAST;
             message[7] = MANCHESTER_BYTE[pNum & 0x0f];
 
             buildMessageDataLength(message,
@@ -1019,10 +1010,10 @@ namespace FENLAFEN.Audio
                 data, dataLength);
 
             message[endSymbolStart + pidCharLength + numCharLength + dataLengthCharLength +
-                    checksumCharLength + (dataLength * 2)] = (byte)0xF0;
+                    checksumCharLength + (dataLength * 2)] = 0xF0;
 
             message[endSymbolStart + pidCharLength + numCharLength + dataLengthCharLength +
-                    checksumCharLength + (dataLength * 2) + 1] = (byte)0xF0;
+                    checksumCharLength + (dataLength * 2) + 1] = 0xF0;
         }
 
         private static void buildMessageDataLength(byte[] message, int indexLo, int indexHi, byte len)
