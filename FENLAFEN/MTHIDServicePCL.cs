@@ -37,8 +37,6 @@ namespace FENLAFEN
 
             if (devices.Count > 0)
             {
-                int deviceCount = 0;
-
                 foreach (DeviceInformation deviceInfo in devices)
                 {
                     if (deviceInfo != null)
@@ -57,7 +55,6 @@ namespace FENLAFEN
                                 name += " " + hidDevice.ProductId;
 
                                 hidDevice.Dispose();
-                                hidDevice = null;
                             }
                         }
                         catch (Exception ex)
@@ -76,7 +73,6 @@ namespace FENLAFEN
                             mtDeviceInfo.ProductId = GetDevicePID(deviceInfo.Id);
 
                             deviceList.Add(mtDeviceInfo);
-                            deviceCount++;
                         }
                     }
                 }
@@ -221,8 +217,6 @@ namespace FENLAFEN
         {
             try
             {
-                string selector = "";
-
                 setState(MTServiceState.Connecting);
 
                 // The operation is kept so that its final status can be checked after the await.
@@ -519,7 +513,6 @@ namespace FENLAFEN
                                 byte[] data = new byte[length];
                                 Array.Copy(bytes, 1, data, 0, length);
                                 OnFeatureReportReceived(data);
-                                data = null;
                             }
                         }
                     }
@@ -618,7 +611,7 @@ namespace FENLAFEN
 
                     var reader = DataReader.FromBuffer(buffer);
 
-                    var bytes = new byte[report.Data.Length]; ;
+                    var bytes = new byte[report.Data.Length];
                     reader.ReadBytes(bytes);
 
                     handleData(bytes);
