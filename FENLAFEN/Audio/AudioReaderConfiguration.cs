@@ -12,7 +12,7 @@ namespace FENLAFEN.Audio
         public const string AUDIO_READER_CONFIGURATION_VERSION = "1.0.0.1";
 
         /// <summary>
-        /// Worked number: 5/30 is about 0.1667. With 5 bits at 5 samples each, that gives 25 *
+        /// 5/30 is about 0.1667. With 5 bits at 5 samples each, that gives 25 *
         /// 0.1667, about 4.17 samples of margin.
         /// </summary>
         private const float HALF_BYTE_MARGIN_PERCENTAGE = 5.0f / 30.0f; // let the percentage of a half byte as margin
@@ -112,7 +112,7 @@ namespace FENLAFEN.Audio
             arc.setOutputChannelConfig(2);
             arc.setOutputAudioFormat(16);
 
-            // Lines 93 to 98 are overwritten by setInputSampleRateInHz on line 101, which writes
+            // These six values are overwritten by setInputSampleRateInHz below, which writes
             // the same values from the 7350/44100 table. Changing them here alone has no lasting
             // effect.
             arc.setSamplesPerBit(6);
@@ -176,18 +176,18 @@ namespace FENLAFEN.Audio
             }
             else if ((config.getReaderBaud() == 7350) && (config.getOutputSampleRateInHz() == 48000))
             {
-                // Worked number: 48000 / 7350 is about 6.5306, stored rounded to 6.531.
+                // 48000 / 7350 is about 6.5306, stored rounded to 6.531.
                 config.setOutputSamplesPerBit(6.531f);
             }
             else if ((config.getReaderBaud() == 7350) && (config.getOutputSampleRateInHz() == 32000))
             {
-                // Worked number: 32000 / 7350 is about 4.3537. The table stores 4.352, so this
+                // 32000 / 7350 is about 4.3537. The table stores 4.352, so this
                 // entry is not the rounded ratio.
                 config.setOutputSamplesPerBit(4.352f);
             }
             else if ((config.getReaderBaud() == 7350) && (config.getOutputSampleRateInHz() == 22050))
             {
-                // Worked number: 22050 / 7350 is exactly 3.
+                // 22050 / 7350 is exactly 3.
                 config.setOutputSamplesPerBit(3);
             }
             else
@@ -267,7 +267,7 @@ namespace FENLAFEN.Audio
                 // compute samples per bit, where input sample rate is the speed of the analog-to-digital conversion
                 // and reader baud is the speed of the communication
                 float value = config.getInputSampleRateInHz() / config.getReaderBaud();
-                // Worked example: 48000 Hz at 9600 baud gives 5 samples per bit.
+                // For example, 48000 Hz at 9600 baud gives 5 samples per bit.
                 config.setSamplesPerBit(value);
 
                 // compute half bit limit using samples per bit
@@ -731,7 +731,7 @@ namespace FENLAFEN.Audio
                     try
                     {
                         float tmp = (float)Convert.ToDouble(value);
-                        // Lines 652, 734, 746, 781, 792 and 804 set values that a later
+                        // This and the other limit entries set values that a later
                         // INPUT_SAMPLE_RATE_IN_HZ or setInputSampleRateInHz call replaces.
                         setHalfBitLimit(tmp);
                     }
