@@ -185,7 +185,6 @@ namespace MTSCRAWindowsStoreApp
             msrPowerSaver = true;
             SetMSROnButton.IsEnabled = msrPowerSaver ? enabled : false;
             SetMSROffButton.IsEnabled = msrPowerSaver ? enabled : false;
-            bool batteryBackedClock = deviceFeatures.BatteryBackedClock;
             SetTimeButton.IsEnabled = true;
 
             SwipeCheckBox.IsEnabled = deviceFeatures.MSR ? enabled : false;
@@ -248,7 +247,7 @@ namespace MTSCRAWindowsStoreApp
                 if (deviceFeatures != null)
                 {
                     string deviceFeaturesText = "[Device Features]\n";
-                    deviceFeaturesText += string.Format("Supported Types: ", deviceFeatures.MSR);
+                    deviceFeaturesText += "Supported Types: ";
                     if (deviceFeatures.MSR)
                     {
                         deviceFeaturesText += "(MSR) ";
@@ -459,7 +458,7 @@ namespace MTSCRAWindowsStoreApp
                 byte userSelectionType = data[0];
 
                 // 1 second minimum
-                long timeout = ( (int)( data[1] & 0xff ) * 1000);
+                long timeout = data[1] * 1000;
 
                 // String fields follow the header and are delimited by a 0x00 byte
                 // Header consists of user selection type and time out value as a UInt8
@@ -469,7 +468,7 @@ namespace MTSCRAWindowsStoreApp
                 String title = selectionList[0];
                 selectionList.RemoveAt(0);
 
-                int selectionCount = selectionList.Count();
+                int selectionCount = selectionList.Count;
                 if (selectionCount > 0)
                 {
                     if ( userSelectionType == MTEMVDeviceConstants.SELECTION_TYPE_LANGUAGE )
@@ -479,7 +478,7 @@ namespace MTSCRAWindowsStoreApp
                         {
                             // Each language entry's bytes are looked up. Unknown codes keep their
                             // raw text.
-                            EMVLanguage emvLanguage = EMVLanguage.GetLanguage( Encoding.UTF8.GetBytes( selectionList[i].ToArray() ) );
+                            EMVLanguage emvLanguage = EMVLanguage.GetLanguage( Encoding.UTF8.GetBytes( selectionList[i] ) );
                             if ( emvLanguage != null )
                             {
                                 selectionList[i] = emvLanguage.Name;
@@ -543,7 +542,7 @@ namespace MTSCRAWindowsStoreApp
             }
 
             // Parse Device Serial Number from ARQC
-            List<Dictionary<string, string>> parsedTLV = MTParser.parseEMVData(data, /*dataisString*/true, "");
+            List<Dictionary<string, string>> parsedTLV = MTParser.parseEMVData(data, /*hasLengthHeader*/true, "");
             if (parsedTLV != null)
             {
                 displayParsedTLV(parsedTLV);
@@ -610,8 +609,8 @@ namespace MTSCRAWindowsStoreApp
             {
                 // ARQC: Acquirer Response Message Format 0
                 // Tags: DFDF25(Max 20) FA0670 04
-                byte[] tag1 = new byte[] { (byte)0xDF, (byte)0xDF, (byte)0x25, (byte)deviceSNLength };
-                byte[] tag2 = new byte[] { (byte)0xFA, (byte)0x06, (byte)0x70, (byte)0x04 };
+                byte[] tag1 = new byte[] { 0xDF, 0xDF, 0x25, (byte)deviceSNLength };
+                byte[] tag2 = new byte[] { 0xFA, 0x06, 0x70, 0x04 };
 
                 // Static Total Length + DeviceSNLength
                 // tag1, tag2
@@ -629,7 +628,7 @@ namespace MTSCRAWindowsStoreApp
 
                 // data field must be one tagged data field
                 totalLength = totalLength - 2;
-                acquirerResponse[offset++] = (byte)(0xF9);
+                acquirerResponse[offset++] = 0xF9;
                 acquirerResponse[offset++] = (byte)(totalLength);
 
                 // Tag 1 (Device Serial Number)
@@ -680,10 +679,10 @@ namespace MTSCRAWindowsStoreApp
 
             // ARQC: Acquirer Response Message Format 1
             // Tags: DFDF54(Var = MAC KSN) DFDF55(var= 6E) DFDF25(Max 20) FA0670 04
-            byte[] tag1 = new byte[] { (byte)0xDF, (byte)0xDF, (byte)0x54, (byte)macKSNLength };
-            byte[] tag2 = new byte[] { (byte)0xDF, (byte)0xDF, (byte)0x55, (byte)macEncryptionTypeLength };
-            byte[] tag3 = new byte[] { (byte)0xDF, (byte)0xDF, (byte)0x25, (byte)deviceSNLength };
-            byte[] tag4 = new byte[] { (byte)0xFA, (byte)0x06, (byte)0x70, (byte)0x04 };
+            byte[] tag1 = new byte[] { 0xDF, 0xDF, 0x54, (byte)macKSNLength };
+            byte[] tag2 = new byte[] { 0xDF, 0xDF, 0x55, (byte)macEncryptionTypeLength };
+            byte[] tag3 = new byte[] { 0xDF, 0xDF, 0x25, (byte)deviceSNLength };
+            byte[] tag4 = new byte[] { 0xFA, 0x06, 0x70, 0x04 };
 
             // Static Total Length + macKSNLength + macEncryptionTypeLength + deviceSNLength
             // tag1, tag2, tag3, tag4
@@ -710,7 +709,7 @@ namespace MTSCRAWindowsStoreApp
             acquirerResponse[offset++] = (byte)(((acquirerResponseLength - 2)) & (0xFF));
 
             // data field must be one tagged data field
-            acquirerResponse[offset++] = (byte)(0xF9);
+            acquirerResponse[offset++] = 0xF9;
             // The F9 length is derived from the unpadded total, so 51 - 4 = 47. The single length
             // byte limits the body to 255 bytes.
             acquirerResponse[offset++] = (byte)(totalLength - 4);
@@ -1129,7 +1128,7 @@ namespace MTSCRAWindowsStoreApp
             String command = CommandTextBox.Text;
             // Runs off the UI thread. The returned task is not awaited, so results arrive only
             // through the response events.
-            var result = Task.Factory.StartNew(() => { sendCommand(command); });
+            Task.Factory.StartNew(() => { sendCommand(command); });
         }
 
         private void QuickChipCheckBox_Checked(object sender, RoutedEventArgs e)
@@ -1219,14 +1218,14 @@ namespace MTSCRAWindowsStoreApp
             // The fixed prefix is sent unchanged, and the date string is appended after it.
             String command = "491E0000030C00180000000000000000000000000000000000" + dateStr;
 
-            var result = Task.Factory.StartNew(() => { sendCommand(command); });
+            Task.Factory.StartNew(() => { sendCommand(command); });
         }
 
         private void getDeviceInfo()
         {
             // The three queries run one after another on a worker thread. Each waits for its reply
             // before the next is sent.
-            var result = Task.Factory.StartNew(() =>
+            Task.Factory.StartNew(() =>
             {
                 String firmwareId = sendCommandSync("000100");
                 sendToDisplay("[Firmware ID]");
@@ -1260,16 +1259,14 @@ namespace MTSCRAWindowsStoreApp
         {
             sendToDisplay("[Sending Command]");
             sendToDisplay(command);
-            String hexCommand = command;
-            return m_uwpDemo.sendCommandToDeviceSync(hexCommand);
+            return m_uwpDemo.sendCommandToDeviceSync(command);
         }
 
         private int sendCommand(String command)
         {
             sendToDisplay("[Sending Command]");
             sendToDisplay(command);
-            String hexCommand = command;
-            return m_uwpDemo.sendCommandToDevice(hexCommand);
+            return m_uwpDemo.sendCommandToDevice(command);
         }
 
         private void scanDevices( MTConnectionType connectionType )
